@@ -8,6 +8,9 @@ namespace FileBatchFinder
 {
     public partial class ActivationDialog : Window
     {
+        internal const string ServerUrl = "https://activation.example";
+        internal const string AppId = "YOUR_APP_ID";
+
         private readonly ActivationClient _client;
         private readonly ActivationManager _manager;
         private readonly Action _onSuccessCallback;
@@ -19,7 +22,7 @@ namespace FileBatchFinder
             _onSuccessCallback = onSuccessCallback;
 
             _manager = new ActivationManager(null);
-            _client = new ActivationClient("https://activation.example", "YOUR_APP_ID", _manager);
+            _client = new ActivationClient(ServerUrl, AppId, _manager);
 
             DisplayMachineCode();
         }
@@ -248,7 +251,7 @@ namespace FileBatchFinder
             RefreshBtn.IsEnabled = true;
         }
 
-        private bool IsApiResultSuccess(Dictionary<string, object> result)
+        internal static bool IsApiResultSuccess(Dictionary<string, object> result)
         {
             if (result == null) return false;
 
@@ -283,7 +286,7 @@ namespace FileBatchFinder
             return false;
         }
 
-        private bool IsBoolValue(Dictionary<string, object> dict, string key)
+        internal static bool IsBoolValue(Dictionary<string, object> dict, string key)
         {
             if (!dict.ContainsKey(key) || dict[key] == null) return false;
             object val = dict[key];
