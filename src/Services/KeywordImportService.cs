@@ -81,19 +81,15 @@ namespace FileBatchFinder.Services
                 // default namespace.
                 var ns = doc.Root?.Name.Namespace ?? XNamespace.None;
                 
-                // Rich-text entries are split across several t elements, which are joined here.
-                // This only looks at direct t children of si, so rich-text runs inside r elements
-                // are skipped.
+                // Rich-text entries are split across the t elements of their r runs, which are
+                // joined here; the phonetic text in rPh elements is left out.
                 foreach (var si in doc.Root?.Elements(ns + "si") ?? Enumerable.Empty<XElement>())
                 {
-                    var t = si.Elements(ns + "t");
+                    var t = si.Elements(ns + "t").Concat(si.Elements(ns + "r").Elements(ns + "t"));
                     var text = string.Join("", t.Select(element => element.Value));
-                    // Blank entries are dropped, which shifts the positions of later entries, so a
-                    // cell index can point to the wrong string after a blank one.
-                    if (!string.IsNullOrWhiteSpace(text))
-                    {
-                        sharedStrings.Add(text.Trim());
-                    }
+                    // Blank entries are kept so that every cell index points to its own string;
+                    // they are not returned as keywords.
+                    sharedStrings.Add(text.Trim());
                 }
             }
 
