@@ -65,10 +65,9 @@ namespace FileBatchFinder.Services
 
                 if (matched)
                 {
-                    // The first listed folder that is a string prefix of the path is used, so with
-                    // overlapping roots such as "C:\A" and "C:\A\B" a file under B gets "C:\A". A
-                    // plain prefix test also lets "C:\A" claim "C:\AB\x.txt".
-                    var sourceFolder = sourceFolders.FirstOrDefault(f => file.StartsWith(f, StringComparison.OrdinalIgnoreCase));
+                    // The first listed folder that holds the path is used, so with overlapping
+                    // roots such as "C:\A" and "C:\A\B" a file under B gets "C:\A".
+                    var sourceFolder = FindSourceFolder(sourceFolders, file);
                     var item = new FileItem(file, sourceFolder)
                     {
                         MatchedKeyword = matchedKeyword
@@ -104,7 +103,7 @@ namespace FileBatchFinder.Services
                 var ext = Path.GetExtension(file).ToLowerInvariant();
                 if (normalizedExts.Contains(ext))
                 {
-                    var sourceFolder = sourceFolders.FirstOrDefault(f => file.StartsWith(f, StringComparison.OrdinalIgnoreCase));
+                    var sourceFolder = FindSourceFolder(sourceFolders, file);
                     var item = new FileItem(file, sourceFolder)
                     {
                         MatchedKeyword = ext
@@ -127,7 +126,7 @@ namespace FileBatchFinder.Services
 
             foreach (var file in allFiles)
             {
-                var sourceFolder = sourceFolders.FirstOrDefault(f => file.StartsWith(f, StringComparison.OrdinalIgnoreCase));
+                var sourceFolder = FindSourceFolder(sourceFolders, file);
                 if (sourceFolder != null)
                 {
                     // Strip the leading separator so that only separators inside the remainder are
@@ -150,29 +149,41 @@ namespace FileBatchFinder.Services
             return results;
         }
 
+        /// <summary>
+        /// 找出文件所属的源文件夹：第一个在路径分隔符处与文件路径前缀相符的源文件夹，因此 "C:\A" 不包含 "C:\AB\x.txt"
+        /// </summary>
+        private static string? FindSourceFolder(List<string> sourceFolders, string file)
+        {
+            return sourceFolders.FirstOrDefault(f => file.StartsWith(f, StringComparison.OrdinalIgnoreCase) &&
+                (f.EndsWith('\\') || f.EndsWith('/') || file[f.Length] == '\\' || file[f.Length] == '/'));
+        }
+
         private List<string> GetAllFiles(List<string> sourceFolders, bool includeSubfolders, 
             IProgress<(int current, int total, string currentFolder)>? progress = null)
         {
             var allFiles = new List<string>();
-            var searchOption = includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            // Unreadable folders are skipped where they stand, so the rest of the tree is still
+            // found; hidden and system files are not skipped.
+            var options = new EnumerationOptions
+            {
+                RecurseSubdirectories = includeSubfolders,
+                IgnoreInaccessible = true,
+                AttributesToSkip = 0
+            };
             int totalFolders = sourceFolders.Count;
             int currentFolderIndex = 0;
 
             foreach (var sourceFolder in sourceFolders)
             {
-                if (!Directory.Exists(sourceFolder)) continue;
-
-                // The index counts only existing folders, so when folders are missing the last
-                // report can end below total, for example 2 of 3.
+                // Every listed folder is counted, missing ones too, so the last report is N of N.
                 currentFolderIndex++;
                 progress?.Report((currentFolderIndex, totalFolders, sourceFolder));
 
+                if (!Directory.Exists(sourceFolder)) continue;
+
                 try
                 {
-                    // A single failure anywhere in the tree makes GetFiles throw for the whole
-                    // source folder, so every file from that root is lost, not just the unreadable
-                    // branch.
-                    var files = Directory.GetFiles(sourceFolder, "*", searchOption);
+                    var files = Directory.GetFiles(sourceFolder, "*", options);
                     allFiles.AddRange(files);
                 }
                 catch (UnauthorizedAccessException)
