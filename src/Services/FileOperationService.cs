@@ -133,6 +133,7 @@ namespace FileBatchFinder.Services
                     }
 
                     // 检查同名冲突
+                    bool overwrite = false;
                     if (File.Exists(destinationPath))
                     {
                         switch (conflictResolution)
@@ -145,9 +146,9 @@ namespace FileBatchFinder.Services
                                 continue;
 
                             case ConflictResolution.Overwrite:
-                                // The existing file is deleted before the copy or move; if the
-                                // copy or move then fails, the old file is already gone.
-                                File.Delete(destinationPath);
+                                // The copy or move itself replaces the existing file, so when it
+                                // fails the old file is still there.
+                                overwrite = true;
                                 break;
 
                             case ConflictResolution.Rename:
@@ -171,15 +172,15 @@ namespace FileBatchFinder.Services
                     // 执行复制或移动
                     if (operationType == OperationType.Copy)
                     {
-                        // This call has no overwrite flag, so a clash that appears after the
-                        // File.Exists check throws and is counted as a failure.
-                        File.Copy(files[i].FullPath, destinationPath);
+                        // Only Overwrite sets the overwrite flag, so with Skip or Rename a clash
+                        // that appears after the File.Exists check throws and is counted as a failure.
+                        File.Copy(files[i].FullPath, destinationPath, overwrite);
                     }
                     else
                     {
                         // If two results map to the same flat name, the second one hits the
                         // conflict rule.
-                        File.Move(files[i].FullPath, destinationPath);
+                        File.Move(files[i].FullPath, destinationPath, overwrite);
                     }
 
                     progress.SuccessCount++;
@@ -264,12 +265,13 @@ namespace FileBatchFinder.Services
                 }
 
                 // 统计新建的目录
-                var destDir = Path.GetDirectoryName(destinationPath);
-                if (!string.IsNullOrEmpty(destDir) && !Directory.Exists(destDir))
+                // A HashSet is used so each new directory is counted once however many files go
+                // into it. Every missing parent up to an existing folder is counted, as
+                // ExecuteOperation creates them all.
+                for (var destDir = Path.GetDirectoryName(destinationPath);
+                    !string.IsNullOrEmpty(destDir) && !Directory.Exists(destDir);
+                    destDir = Path.GetDirectoryName(destDir))
                 {
-                    // A HashSet is used so each new directory is counted once however many files
-                    // go into it. Nested new parents that are not direct destinations are not
-                    // counted.
                     newFolders.Add(destDir);
                 }
             }
