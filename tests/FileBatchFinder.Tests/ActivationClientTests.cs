@@ -6,15 +6,8 @@ using Xunit;
 
 namespace FileBatchFinder.Tests
 {
-    public class ActivationClientTests : IDisposable
+    public class ActivationClientTests : TempFolder
     {
-        private readonly string _configFile = Path.Combine(Path.GetTempPath(), "fbf_client_" + Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
-        {
-            File.Delete(_configFile);
-        }
-
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -29,7 +22,7 @@ namespace FileBatchFinder.Tests
         {
             string url = $"http://127.0.0.1:{FreePort()}/";
             using var server = new ActivationServer(url);
-            var client = new ActivationClient(url, "YOUR_APP_ID", new ActivationManager(_configFile));
+            var client = new ActivationClient(url, "YOUR_APP_ID", new ActivationManager(PathOf(".fbf_cfg")));
 
             foreach (var result in new[] { client.Activate("ABCD-1234"), client.RefreshStatus() })
             {
@@ -41,7 +34,7 @@ namespace FileBatchFinder.Tests
         [Fact]
         public void ClosedPortReturnsConnectionFailureWithoutThrowing()
         {
-            var client = new ActivationClient($"http://127.0.0.1:{FreePort()}", "YOUR_APP_ID", new ActivationManager(_configFile));
+            var client = new ActivationClient($"http://127.0.0.1:{FreePort()}", "YOUR_APP_ID", new ActivationManager(PathOf(".fbf_cfg")));
 
             var result = client.RefreshStatus();
 
@@ -52,7 +45,7 @@ namespace FileBatchFinder.Tests
         [Fact]
         public void MachineCodeIsStableMd5Hex()
         {
-            var client = new ActivationClient("http://127.0.0.1:1", "YOUR_APP_ID", new ActivationManager(_configFile));
+            var client = new ActivationClient("http://127.0.0.1:1", "YOUR_APP_ID", new ActivationManager(PathOf(".fbf_cfg")));
 
             string code = client.GetMachineCode();
 
