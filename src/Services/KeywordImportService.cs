@@ -109,9 +109,9 @@ namespace FileBatchFinder.Services
             
             foreach (var row in rows)
             {
-                var cellRefs = row.Elements(sheetNs + "c");
+                var cells = row.Elements(sheetNs + "c");
                 
-                foreach (var cell in cellRefs)
+                foreach (var cell in cells)
                 {
                     var cellType = cell.Attribute("t")?.Value; // 数据类型
                     var cellValue = cell.Element(sheetNs + "v");
