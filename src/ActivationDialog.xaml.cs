@@ -379,12 +379,11 @@ namespace FileBatchFinder
                 return s;
             try
             {
-                var result = System.Text.RegularExpressions.Regex.Replace(
+                return System.Text.RegularExpressions.Regex.Replace(
                     s,
                     @"\\u([0-9a-fA-F]{4})",
                     m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString()
                 );
-                return result;
             }
             catch
             {
