@@ -190,8 +190,8 @@ namespace FileBatchFinder
                     string expireTime = result.ContainsKey("expire_time_display") ? result["expire_time_display"]?.ToString() ?? "未知" : "未知";
                     bool isPermanent = result.ContainsKey("is_permanent") && IsBoolValue(result, "is_permanent");
                     int remainingDays = 0;
-                    if (result.ContainsKey("remaining_days") && result["remaining_days"] is int)
-                        remainingDays = (int)result["remaining_days"];
+                    if (result.ContainsKey("remaining_days") && result["remaining_days"] is int days)
+                        remainingDays = days;
 
                     string statusMsg;
                     if (isPermanent)
